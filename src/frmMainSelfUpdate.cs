@@ -16,6 +16,7 @@ namespace SelfUpdate
     public partial class frmMainSelfUpdate : Form
     {
         bool bAllowClose = false;
+        bool bLogFailing = false;
 
         string[] args;
         FTPFactory MyFTP;
@@ -178,8 +179,14 @@ namespace SelfUpdate
 
             catch (Exception ex)
             {
-                WriteLog(ex.Message + " - #999 - LogLine :" + sLogLine);
-                WriteLog("******************************  Exception  *******************************");
+                //Log the failure once only, as logging it can fail the same way
+                if (!bLogFailing)
+                {
+                    bLogFailing = true;
+                    WriteLog(ex.Message + " - #999 - LogLine :" + sLogLine);
+                    WriteLog("******************************  Exception  *******************************");
+                    bLogFailing = false;
+                }
             }
         }
 
