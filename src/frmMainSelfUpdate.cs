@@ -67,7 +67,7 @@ namespace SelfUpdate
                 {
                     StreamReader sr = new StreamReader(Path.Combine(Application.StartupPath, "culture.cfg"), Encoding.Default, true);
 
-                    sCulture = sr.ReadLine();
+                    sCulture = sr.ReadLine() ?? sCulture;
 
                     sr.Close();
                 }
