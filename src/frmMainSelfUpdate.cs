@@ -240,8 +240,7 @@ namespace SelfUpdate
 
                         Process p = new Process();
                         p.StartInfo.FileName = "Update.exe";
-                        string args = "-ASU";
-                        p.StartInfo.Arguments = args;
+                        p.StartInfo.Arguments = "-ASU";
                         p.Start();
 
                         Environment.Exit(0);
