@@ -357,16 +357,16 @@ namespace SelfUpdate
 
                     MyFTP.download(sUpdateExe, "tmpUpdate.exe");
 
-                    FileInfo fis2 = new FileInfo(sUpdateExe);
-                    if (fis2.Exists)
+                    FileInfo fiTarget = new FileInfo(sUpdateExe);
+                    if (fiTarget.Exists)
                     {
                         File.Delete(sUpdateExe);
-                        WriteLog("Deleted " + fis2.FullName);
+                        WriteLog("Deleted " + fiTarget.FullName);
                     }
 
                     FileInfo fi = new FileInfo("tmpUpdate.exe");
                     File.Move("tmpUpdate.exe", "Update.exe");
-                    WriteLog(string.Format("Renamed '{0}' to '{1}'.", fi.FullName, fis2.FullName));
+                    WriteLog(string.Format("Renamed '{0}' to '{1}'.", fi.FullName, fiTarget.FullName));
                 }
                 catch (Exception ex)
                 {
@@ -400,11 +400,11 @@ namespace SelfUpdate
                     //Delete Existing
                     string sResource = Path.Combine(Path.Combine(Application.StartupPath, sCulture), sResourceFile);
 
-                    FileInfo fis2 = new FileInfo(sResource);
-                    if (fis2.Exists)
+                    FileInfo fiTarget = new FileInfo(sResource);
+                    if (fiTarget.Exists)
                     {
                         File.Delete(sResource);
-                        WriteLog("Deleted " + fis2.FullName);
+                        WriteLog("Deleted " + fiTarget.FullName);
                     }
 
                     FileInfo fi = new FileInfo("tmpRes.dll");
